@@ -10,7 +10,6 @@ using BoneLib;
 using BoneLib.BoneMenu;
 using HarmonyLib;
 using Il2CppSLZ.Marrow;
-using Il2CppSLZ.Marrow.Warehouse;
 using MelonLoader;
 using MelonLoader.Utils;
 using System;

@@ -9,6 +9,7 @@
  * repeat over several frames.
  */
 using BoneLib;
+using Notifications = BoneLib.Notifications;
 using MelonLoader;
 using Il2CppSLZ.Marrow;
 using UnityEngine;
@@ -408,6 +409,7 @@ namespace SpawnMaster
                     // The count is reset, but the death position is kept, so a void death spot is
                     // still detected on the next respawn through the height check.
                     _quickDeathCount = 0;
+                    _lastRespawnHandledTime = currentTime;
                     return TeleportToCustomOrDefaultSpawn(rm);
                 }
 
