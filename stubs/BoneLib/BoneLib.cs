@@ -44,12 +44,10 @@ namespace BoneLib.BoneMenu
     public abstract class Element
     {
         public string Name { get; }
-        public Color Color { get; }
 
         protected Element(string name, Color color)
         {
             Name = name;
-            Color = color;
         }
     }
 
@@ -127,12 +125,10 @@ namespace BoneLib.Notifications
     public class NotificationText
     {
         public string Text { get; }
-        public Color Color { get; }
 
         public NotificationText(string text, Color color, bool richText)
         {
             Text = text;
-            Color = color;
         }
     }
 

@@ -55,14 +55,13 @@ namespace UnityEngine
 
     public struct Color
     {
-        public float r, g, b, a;
+        public float r, g, b;
 
         public Color(float r, float g, float b)
         {
             this.r = r;
             this.g = g;
             this.b = b;
-            a = 1f;
         }
 
         public static Color white => new Color(1f, 1f, 1f);

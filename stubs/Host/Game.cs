@@ -18,7 +18,7 @@ namespace Host;
 
 public class Game
 {
-    public const float FrameSeconds = 1f / 90f;
+    private const float FrameSeconds = 1f / 90f;
 
     public MelonMod Mod { get; }
     public RigManager Rig { get; private set; } = null!;
@@ -101,7 +101,7 @@ public class Game
         var text = new StringBuilder();
         void List(Page page, string indent)
         {
-            foreach (var element in page.Elements.ToList())
+            foreach (var element in page.Elements)
             {
                 text.AppendLine(element switch
                 {

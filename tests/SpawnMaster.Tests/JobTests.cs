@@ -26,6 +26,7 @@ public class JobTests : ModTest
         Assert.Contains("Level loaded: 'A' (a)", output);
         Assert.Contains("[x] Mod Enabled", output);
         Assert.Contains("[ ] Custom Spawn On Death", output);
+        Directory.Delete(folder, true);
     }
 
     [Fact]
@@ -306,5 +307,6 @@ public class JobTests : ModTest
         Assert.Contains("Loaded 1 custom spawn point(s) from disk.", output);
         Assert.Contains("Spawned at custom level spawn point!", output);
         Assert.Contains("[ ] Prevent Void Loop", output);
+        Directory.Delete(folder, true);
     }
 }
