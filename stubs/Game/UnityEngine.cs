@@ -1,7 +1,7 @@
 /*
  * Stand-in for the Unity engine: the vector and colour maths, the scene objects and the clock that
  * the mod reads. Nothing is rendered or simulated; the host moves the objects and advances Time
- * each frame.
+ * each frame. Il2CppInterop's wrapper base, under which every engine object lies, closes the file.
  */
 using System;
 using System.Globalization;
