@@ -130,10 +130,15 @@ namespace MelonLoader
     {
         private readonly string _identifier;
         private readonly List<MelonPreferences_Entry> _entries = new List<MelonPreferences_Entry>();
+        private readonly Dictionary<string, string> _saved;
 
+        /// <summary>
+        /// The category's saved values are read once, as the category is created.
+        /// </summary>
         internal MelonPreferences_Category(string identifier)
         {
             _identifier = identifier;
+            _saved = MelonPreferences.ReadFile().TryGetValue(identifier, out var saved) ? saved : new Dictionary<string, string>();
         }
 
         /// <summary>
@@ -142,7 +147,7 @@ namespace MelonLoader
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name, string description)
         {
             var entry = new MelonPreferences_Entry<T> { Identifier = identifier, Value = default_value };
-            if (MelonPreferences.ReadFile().TryGetValue(_identifier, out var saved) && saved.TryGetValue(identifier, out string text))
+            if (_saved.TryGetValue(identifier, out string text))
             {
                 entry.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
             }
