@@ -16,6 +16,9 @@ while ((line = Console.ReadLine()) != null)
     string rest = string.Join(' ', words.Skip(1));
     switch (words[0])
     {
+        case "move" or "look" or "die" or "where" when game.Rig == null:
+            Console.WriteLine("No level is loaded yet: load one first with level <barcode> <x> <y> <z> <reload> <title...>");
+            break;
         case "level" when words.Length >= 7 && TryVector(words, 2, out var spawn) && bool.TryParse(words[5], out bool reload):
             game.Level(words[1] == "-" ? string.Empty : words[1], spawn, reload, string.Join(' ', words.Skip(6)));
             break;
