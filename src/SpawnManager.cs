@@ -40,7 +40,7 @@ namespace SpawnMaster
         private static float _lastDeathTime = -999f;
         /// <summary>
         /// Uses the same -999 sentinel for the 0.4 second de-duplication window in HandleRespawn.
-        /// It is set only when the mod itself moves the player through the enforcement coroutine.
+        /// It is set only when the mod itself moves the player on a respawn.
         /// </summary>
         private static float _lastRespawnHandledTime = -999f;
         /// <summary>
