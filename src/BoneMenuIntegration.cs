@@ -51,7 +51,7 @@ namespace SpawnMaster
                 // The entry is set before the category is saved, so the saved file holds the new
                 // value.
                 ModConfig.Enabled.Value = val;
-                ModConfig.PrefCategory!.SaveToFile(true);
+                ModConfig.PrefCategory.SaveToFile(true);
                 // Only switching off needs follow-up; switching on takes effect at the next check
                 // of Enabled in MainMod.OnUpdate and the hooks.
                 if (!val)
@@ -65,7 +65,7 @@ namespace SpawnMaster
             _mainPage.CreateBool("Spawn at Death Location", Color.yellow, ModConfig.SpawnAtDeathLocation.Value, (val) =>
             {
                 ModConfig.SpawnAtDeathLocation.Value = val;
-                ModConfig.PrefCategory!.SaveToFile(true);
+                ModConfig.PrefCategory.SaveToFile(true);
                 if (val)
                 {
                     NotificationHelper.ShowSuccess("Spawn Master", "Spawn at death location: ENABLED", 2.5f);
@@ -93,7 +93,7 @@ namespace SpawnMaster
             _mainPage.CreateBool("Use Custom Spawn", Color.cyan, ModConfig.UseCustomSpawn.Value, (val) =>
             {
                 ModConfig.UseCustomSpawn.Value = val;
-                ModConfig.PrefCategory!.SaveToFile(true);
+                ModConfig.PrefCategory.SaveToFile(true);
                 if (val)
                 {
                     NotificationHelper.ShowSuccess("Spawn Master", "Custom spawn: ENABLED", 2.5f);
@@ -162,31 +162,31 @@ namespace SpawnMaster
             _infoPage.CreateBool("Spawn On Level Load", Color.white, ModConfig.SpawnAtCustomPointOnLoad.Value, (val) =>
             {
                 ModConfig.SpawnAtCustomPointOnLoad.Value = val;
-                ModConfig.PrefCategory!.SaveToFile(true);
+                ModConfig.PrefCategory.SaveToFile(true);
             });
 
             _infoPage.CreateBool("Custom Spawn On Death", Color.white, ModConfig.SpawnAtCustomPointOnDeath.Value, (val) =>
             {
                 ModConfig.SpawnAtCustomPointOnDeath.Value = val;
-                ModConfig.PrefCategory!.SaveToFile(true);
+                ModConfig.PrefCategory.SaveToFile(true);
             });
 
             _infoPage.CreateBool("No Level Reload on Death", Color.white, ModConfig.PreventLevelReloadOnDeath.Value, (val) =>
             {
                 ModConfig.PreventLevelReloadOnDeath.Value = val;
-                ModConfig.PrefCategory!.SaveToFile(true);
+                ModConfig.PrefCategory.SaveToFile(true);
             });
 
             _infoPage.CreateBool("Prevent Void Loop", Color.white, ModConfig.PreventVoidDeathLoop.Value, (val) =>
             {
                 ModConfig.PreventVoidDeathLoop.Value = val;
-                ModConfig.PrefCategory!.SaveToFile(true);
+                ModConfig.PrefCategory.SaveToFile(true);
             });
 
             _infoPage.CreateBool("Show Notifications", Color.white, ModConfig.ShowNotifications.Value, (val) =>
             {
                 ModConfig.ShowNotifications.Value = val;
-                ModConfig.PrefCategory!.SaveToFile(true);
+                ModConfig.PrefCategory.SaveToFile(true);
             });
 
             _infoPage.CreateFunction("Clear Last Death Position", Color.red, () =>

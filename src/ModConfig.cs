@@ -30,16 +30,16 @@ namespace SpawnMaster
         /// <summary>
         /// These stay unset until Initialize runs; reading .Value before then throws.
         /// </summary>
-        public static MelonPreferences_Category? PrefCategory { get; private set; } = null!;
-        public static MelonPreferences_Entry<bool>? Enabled { get; private set; } = null!;
-        public static MelonPreferences_Entry<bool>? SpawnAtDeathLocation { get; private set; } = null!;
-        public static MelonPreferences_Entry<bool>? UseCustomSpawn { get; private set; } = null!;
-        public static MelonPreferences_Entry<bool>? SpawnAtCustomPointOnDeath { get; private set; } = null!;
-        public static MelonPreferences_Entry<bool>? SpawnAtCustomPointOnLoad { get; private set; } = null!;
-        public static MelonPreferences_Entry<bool>? PreventLevelReloadOnDeath { get; private set; } = null!;
-        public static MelonPreferences_Entry<bool>? PreventVoidDeathLoop { get; private set; } = null!;
-        public static MelonPreferences_Entry<float>? SafetyElevationOffset { get; private set; } = null!;
-        public static MelonPreferences_Entry<bool>? ShowNotifications { get; private set; } = null!;
+        public static MelonPreferences_Category PrefCategory { get; private set; } = null!;
+        public static MelonPreferences_Entry<bool> Enabled { get; private set; } = null!;
+        public static MelonPreferences_Entry<bool> SpawnAtDeathLocation { get; private set; } = null!;
+        public static MelonPreferences_Entry<bool> UseCustomSpawn { get; private set; } = null!;
+        public static MelonPreferences_Entry<bool> SpawnAtCustomPointOnDeath { get; private set; } = null!;
+        public static MelonPreferences_Entry<bool> SpawnAtCustomPointOnLoad { get; private set; } = null!;
+        public static MelonPreferences_Entry<bool> PreventLevelReloadOnDeath { get; private set; } = null!;
+        public static MelonPreferences_Entry<bool> PreventVoidDeathLoop { get; private set; } = null!;
+        public static MelonPreferences_Entry<float> SafetyElevationOffset { get; private set; } = null!;
+        public static MelonPreferences_Entry<bool> ShowNotifications { get; private set; } = null!;
 
         /// <summary>
         /// Keyed by level key, ignoring case: "Level_A" and "level_a" name the same slot.
