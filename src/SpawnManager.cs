@@ -49,7 +49,7 @@ namespace SpawnMaster
         /// </summary>
         private static int _quickDeathCount = 0;
 
-        // Slider public state
+        // Current level: the key custom spawns are saved under, and its title
         public static string CurrentLevelKey { get; private set; } = string.Empty;
         /// <summary>
         /// Used in log and notification text. Both the key and the title fall back to the active
@@ -144,7 +144,7 @@ namespace SpawnMaster
         }
 
         /// <summary>
-        /// Triggered when the user toggles the mod "Enabled" slider to false at runtime.
+        /// Triggered when the user turns the "Mod Enabled" menu toggle off at runtime.
         /// Disables overrides and restores map checkpoints.
         /// </summary>
         public static void OnModDisabled()
@@ -173,7 +173,7 @@ namespace SpawnMaster
         }
 
         /// <summary>
-        /// Triggered when the "Spawn Where You Died" toggle is disabled.
+        /// Triggered when the "Spawn at Death Location" toggle is disabled.
         /// Ensures spawn reverts correctly to custom point if set, else the map default.
         /// </summary>
         public static void OnSpawnAtDeathDisabled()
@@ -458,7 +458,7 @@ namespace SpawnMaster
         }
 
         // -------------------------------------------------------------
-        // Config / Slider Commands
+        // Config / Menu Commands
         // -------------------------------------------------------------
 
         /// <summary>
